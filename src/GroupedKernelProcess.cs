@@ -27,8 +27,9 @@ namespace Nordetra.Kernel
 
         protected override void OnStart()
         {
-            // CreateProcesses is called on each start, and the children it returns are added to
-            // the host before the host starts.
+            // CreateProcesses is called on each start, and the children it returns replace the
+            // previous ones in the host before the host starts.
+            _processKernel.Processes.Clear();
             foreach (KernelProcess child in Provider.CreateProcesses())
                 _processKernel.Processes.Add(child);
 
