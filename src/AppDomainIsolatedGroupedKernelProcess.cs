@@ -119,6 +119,7 @@ namespace Nordetra.Kernel
             AppDomainSetup ads = new AppDomainSetup();
             ads.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
             
+            Interlocked.Exchange(ref _domainUnloaded, 0);
             _appDomain = AppDomain.CreateDomain("Worker Domain " + this.Id, null, ads);
             
             // The runner type must come from this assembly, which is resolved under the same base
@@ -153,17 +154,18 @@ namespace Nordetra.Kernel
         /// most MaxRestarts restarts per start.
         /// </summary>
         private void appDomain_DomainUnload(object sender, EventArgs e) {
+            Interlocked.Exchange(ref _domainUnloaded, 1);
 
             if (State == ProcessState.Started) {
                 if (_restartCount < maxRestarts) {
                     Diag.Utility.Trace(TraceEventType.Warning, 208, null, null, "Restarting process due to termination");
 
+                    // The count rises before the restart, so a domain that dies again while the
+                    // restart is still waiting is counted too.
+                    Interlocked.Increment(ref _restartCount);
+
                     // Restart process
                     startProcess();
-
-                    // The count rises only after startProcess returns, so the check above sees the
-                    // old value until the restart finishes.
-                    Interlocked.Increment(ref _restartCount);
                 } else {
                     Diag.Utility.Trace(TraceEventType.Error, 208, null, null, "Max restart attempts reached for process.");
                 }
