@@ -148,10 +148,11 @@ namespace Nordetra.Kernel
                     if (_restartCount < maxRestarts) {
                         Diag.Utility.Trace(TraceEventType.Warning, 209, null, null, "Restarting process due to termination");
 
+                        // Counted before the restart, so a worker that dies during its wait counts.
+                        Interlocked.Increment(ref _restartCount);
+
                         // Restart process
                         startProcess();
-
-                        Interlocked.Increment(ref _restartCount);
                     } else {
                         Diag.Utility.Trace(TraceEventType.Error, 209, null, null, "Max restart attempts reached for process.");
                     }

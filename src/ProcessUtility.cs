@@ -57,6 +57,7 @@ namespace Nordetra.Kernel
             public int dwX;
             public int dwY;
             public int dwXSize;
+            public int dwYSize;
             public int dwXCountChars;
             public int dwYCountChars;
             public int dwFillAttribute;
@@ -126,11 +127,7 @@ namespace Nordetra.Kernel
         [DllImport("advapi32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
         public static extern bool CreateProcessAsUser(IntPtr hToken, string lpApplicationName, string lpCommandLine, ref SECURITY_ATTRIBUTES lpProcessAttributes, ref SECURITY_ATTRIBUTES lpThreadAttributes, bool bInheritHandle, int dwCreationFlags, IntPtr lpEnvrionment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, ref PROCESS_INFORMATION lpProcessInformation);
         
-        /// <summary>
-        /// SetLastError is not enabled here, so Marshal.GetLastWin32Error after a failed call may
-        /// not reflect this call.
-        /// </summary>
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool DuplicateTokenEx(IntPtr hExistingToken, int dwDesiredAccess, ref SECURITY_ATTRIBUTES lpThreadAttributes, int ImpersonationLevel, int dwTokenType, ref IntPtr phNewToken);
         #endregion
     }
