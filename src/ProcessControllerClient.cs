@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.Threading.Tasks;
 
 namespace Nordetra.Kernel
 {
@@ -45,28 +46,39 @@ namespace Nordetra.Kernel
 
         /// <summary>
         /// The address of a controller id. Its port is derived from the id, so workers with
-        /// different ids can listen at the same time.
+        /// different ids can listen at the same time, and lies below the ports that the system
+        /// hands to outgoing connections.
         /// </summary>
         public static Uri GetAddress(string controllerId) {
             int hash = 17;
             foreach (char c in controllerId)
                 hash = unchecked(hash * 31 + c);
-            int port = 20000 + (hash & int.MaxValue) % 20000;
+            int port = 20000 + (hash & int.MaxValue) % 12000;
             return new Uri(string.Format("net.tcp://localhost:{0}/{1}/", port, Uri.EscapeDataString(controllerId)));
         }
 
+        /// <summary>
+        /// Mono's channel does not always keep to the binding's timeouts (a connection that the
+        /// worker accepts while it opens may never be answered), so the call is bounded here too.
+        /// </summary>
         private bool call(Action<IProcessControllerService> operation) {
             ChannelFactory<IProcessControllerService> factory = new ChannelFactory<IProcessControllerService>(CreateBinding(), new EndpointAddress(GetAddress(_controllerId)));
-            try {
-                IProcessControllerService service = factory.CreateChannel();
-                operation(service);
-                ((IClientChannel)service).Close();
-                factory.Close();
-                return true;
-            } catch (Exception) {
-                factory.Abort();
-                return false;
-            }
+            Task<bool> task = Task.Run(() => {
+                try {
+                    IProcessControllerService service = factory.CreateChannel();
+                    operation(service);
+                    ((IClientChannel)service).Close();
+                    factory.Close();
+                    return true;
+                } catch (Exception) {
+                    factory.Abort();
+                    return false;
+                }
+            });
+            if (task.Wait(callTimeout))
+                return task.Result;
+            factory.Abort();
+            return false;
         }
     }
 }

@@ -90,7 +90,8 @@ int DuplicateTokenEx(void *existing, int access, void *attributes, int level, in
 /* Mono reaps only the children it started itself; without this the child stays a zombie. */
 static void *reap(void *pid)
 {
-    waitpid((pid_t)(intptr_t)pid, NULL, 0);
+    while (waitpid((pid_t)(intptr_t)pid, NULL, 0) < 0 && errno == EINTR)
+        ;
     return NULL;
 }
 

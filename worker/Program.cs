@@ -34,9 +34,10 @@ namespace Nordetra.Kernel.Worker
             // Checks once per second that the parent still runs.
             while (!service.ShutdownRequested.WaitOne(1000) && isRunning(parentPid)) {
             }
-            // Mono's host cuts off replies still being written, so the reply to Shutdown leaves first.
+            // The reply to Shutdown leaves first. Close would wait for calls that arrive meanwhile,
+            // which Mono's host never answers, so the host is aborted.
             Thread.Sleep(500);
-            host.Close();
+            host.Abort();
             return 0;
         }
 

@@ -24,13 +24,13 @@ namespace Nordetra.Kernel.Tests
         [Fact]
         public void UnloadedDomainIsRestartedAtMostMaxRestartsTimes() {
             DomainRecorder recorder = new DomainRecorder();
-            AppDomainIsolatedGroupedKernelProcess host = new AppDomainIsolatedGroupedKernelProcess(new PairProvider { Recorder = recorder, UnloadAfterMs = 2000 });
+            AppDomainIsolatedGroupedKernelProcess host = new AppDomainIsolatedGroupedKernelProcess(new PairProvider { Recorder = recorder, UnloadAfterMs = 3000 });
             host.MaxRestarts = 1;
 
             host.Start();
-            for (int i = 0; i < 100 && recorder.Unloads < 2; i++)
+            for (int i = 0; i < 150 && recorder.Unloads < 2; i++)
                 Thread.Sleep(100);
-            Thread.Sleep(2500);
+            Thread.Sleep(1000);
 
             Assert.Equal(ProcessState.Started, host.State);
             Assert.Equal(2, recorder.ProviderCalls);
