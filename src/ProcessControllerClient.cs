@@ -11,6 +11,7 @@ namespace Nordetra.Kernel
     public class ProcessControllerClient
     {
         private static readonly TimeSpan callTimeout = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan attemptTimeout = TimeSpan.FromSeconds(2);
         private readonly string _controllerId;
 
         public ProcessControllerClient(string controllerId) {
@@ -58,26 +59,27 @@ namespace Nordetra.Kernel
         }
 
         /// <summary>
-        /// Mono's channel does not always keep to the binding's timeouts (a connection that the
-        /// worker accepts while it opens may never be answered), so the call is bounded here too.
+        /// Mono's host now and then accepts a connection and never reads from it, so a call that
+        /// gets no answer in time is abandoned and tried again on a new connection.
         /// </summary>
         private bool call(Action<IProcessControllerService> operation) {
-            ChannelFactory<IProcessControllerService> factory = new ChannelFactory<IProcessControllerService>(CreateBinding(), new EndpointAddress(GetAddress(_controllerId)));
-            Task<bool> task = Task.Run(() => {
-                try {
-                    IProcessControllerService service = factory.CreateChannel();
-                    operation(service);
-                    ((IClientChannel)service).Close();
-                    factory.Close();
-                    return true;
-                } catch (Exception) {
-                    factory.Abort();
-                    return false;
-                }
-            });
-            if (task.Wait(callTimeout))
-                return task.Result;
-            factory.Abort();
+            for (int attempt = 0; attempt < 3; attempt++) {
+                ChannelFactory<IProcessControllerService> factory = new ChannelFactory<IProcessControllerService>(CreateBinding(), new EndpointAddress(GetAddress(_controllerId)));
+                Task<bool> task = Task.Run(() => {
+                    try {
+                        operation(factory.CreateChannel());
+                        return true;
+                    } catch (Exception) {
+                        return false;
+                    } finally {
+                        // The answer counts even when the worker has closed its side already.
+                        factory.Abort();
+                    }
+                });
+                if (task.Wait(attemptTimeout))
+                    return task.Result;
+                factory.Abort();
+            }
             return false;
         }
     }

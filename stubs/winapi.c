@@ -5,8 +5,10 @@
  * It is no sign-in service: it accepts only the NT AUTHORITY built-in service accounts with an
  * empty password, and it starts processes as the current user.
  */
+#define _GNU_SOURCE
 #include <errno.h>
 #include <pthread.h>
+#include <signal.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -121,6 +123,8 @@ int CreateProcessAsUser(void *token, const char *application, const char *comman
 
     pid_t pid = fork();
     if (pid == 0) {
+        if (!inheritHandles)
+            close_range(3, ~0U, 0);
         if (currentDirectory != NULL && *currentDirectory != '\0' && chdir(currentDirectory) != 0)
             _exit(127);
         execvp(argv[0], argv);
@@ -133,9 +137,14 @@ int CreateProcessAsUser(void *token, const char *application, const char *comman
         return 0;
     }
 
+    /* The reaper blocks all signals, so none of the runtime's lands on a thread it does not know. */
+    sigset_t all, old;
+    sigfillset(&all);
+    pthread_sigmask(SIG_SETMASK, &all, &old);
     pthread_t reaper;
     pthread_create(&reaper, NULL, reap, (void *)(intptr_t)pid);
     pthread_detach(reaper);
+    pthread_sigmask(SIG_SETMASK, &old, NULL);
 
     info->hProcess = new_handle(PROCESS);
     info->hThread = new_handle(THREAD);
