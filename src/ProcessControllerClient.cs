@@ -59,8 +59,8 @@ namespace Nordetra.Kernel
         }
 
         /// <summary>
-        /// Mono's host now and then accepts a connection and never reads from it, so a call that
-        /// gets no answer in time is abandoned and tried again on a new connection.
+        /// Mono's host now and then resets a connection, or accepts one and never reads from it,
+        /// so a call that fails or gets no answer in time is tried again on a new connection.
         /// </summary>
         private bool call(Action<IProcessControllerService> operation) {
             for (int attempt = 0; attempt < 3; attempt++) {
@@ -68,16 +68,20 @@ namespace Nordetra.Kernel
                 Task<bool> task = Task.Run(() => {
                     try {
                         operation(factory.CreateChannel());
-                        return true;
                     } catch (Exception) {
+                        factory.Abort();
                         return false;
-                    } finally {
+                    }
+                    try {
+                        factory.Close();
+                    } catch (Exception) {
                         // The answer counts even when the worker has closed its side already.
                         factory.Abort();
                     }
+                    return true;
                 });
-                if (task.Wait(attemptTimeout))
-                    return task.Result;
+                if (task.Wait(attemptTimeout) && task.Result)
+                    return true;
                 factory.Abort();
             }
             return false;

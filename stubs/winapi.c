@@ -7,6 +7,7 @@
  */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <fcntl.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
@@ -123,8 +124,14 @@ int CreateProcessAsUser(void *token, const char *application, const char *comman
 
     pid_t pid = fork();
     if (pid == 0) {
-        if (!inheritHandles)
+        if (!inheritHandles) {
+            /* Nothing of the caller's, not even its console pipes, which may go unread. */
+            int null = open("/dev/null", O_RDWR);
+            dup2(null, 0);
+            dup2(null, 1);
+            dup2(null, 2);
             close_range(3, ~0U, 0);
+        }
         if (currentDirectory != NULL && *currentDirectory != '\0' && chdir(currentDirectory) != 0)
             _exit(127);
         execvp(argv[0], argv);

@@ -38,6 +38,8 @@ namespace Nordetra.Kernel.Worker
             // which Mono's host never answers, so the host is aborted.
             Thread.Sleep(500);
             host.Abort();
+            // Ends at once: returning from Main can leave Mono waiting on the host's pool threads.
+            Environment.Exit(0);
             return 0;
         }
 
