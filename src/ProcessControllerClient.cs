@@ -55,7 +55,7 @@ namespace Nordetra.Kernel
             foreach (char c in controllerId)
                 hash = unchecked(hash * 31 + c);
             int port = 20000 + (hash & int.MaxValue) % 12000;
-            return new Uri(string.Format("net.tcp://localhost:{0}/{1}/", port, Uri.EscapeDataString(controllerId)));
+            return new Uri(string.Format("net.tcp://127.0.0.1:{0}/{1}/", port, Uri.EscapeDataString(controllerId)));
         }
 
         /// <summary>

@@ -44,8 +44,10 @@ namespace Nordetra.Kernel.Worker
         }
 
         private static bool isRunning(int pid) {
+            // Mono's HasExited misjudges a process that it did not start, so only its absence counts.
             try {
-                return !Process.GetProcessById(pid).HasExited;
+                Process.GetProcessById(pid).Dispose();
+                return true;
             } catch (ArgumentException) {
                 return false;
             }

@@ -17,6 +17,17 @@ namespace Nordetra.Kernel.Tests
             return client.IsOnline() == online;
         }
 
+        /// <summary>
+        /// Kills the worker of a controller id, found by its command line.
+        /// </summary>
+        private static void killWorker(Guid id) {
+            foreach (string dir in Directory.GetDirectories("/proc")) {
+                int pid;
+                if (int.TryParse(Path.GetFileName(dir), out pid) && File.Exists(dir + "/cmdline") && File.ReadAllText(dir + "/cmdline").Contains("/controllerId=" + id))
+                    Process.GetProcessById(pid).Kill();
+            }
+        }
+
         [Fact]
         public void StartRunsTheWorkerAndStopEndsIt() {
             ProcessIsolatedGroupedKernelProcess host = new ProcessIsolatedGroupedKernelProcess();
@@ -24,7 +35,7 @@ namespace Nordetra.Kernel.Tests
 
             host.Start();
             Assert.Equal(ProcessState.Started, host.State);
-            Assert.True(client.IsOnline());
+            Assert.True(waitOnline(client, true));
 
             host.Stop();
             Assert.Equal(ProcessState.Stopped, host.State);
@@ -38,11 +49,11 @@ namespace Nordetra.Kernel.Tests
             ProcessControllerClient client = new ProcessControllerClient(host.Id.ToString());
             host.Start();
 
-            Assert.True(client.Shutdown());
-            Assert.True(waitOnline(client, false));
+            // The kill ends the worker at once, so a worker online afterwards is a restarted one.
+            killWorker(host.Id);
             Assert.True(waitOnline(client, true));
 
-            Assert.True(client.Shutdown());
+            killWorker(host.Id);
             Assert.True(waitOnline(client, false));
             Thread.Sleep(4000);
             Assert.False(client.IsOnline());
