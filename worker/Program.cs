@@ -25,11 +25,12 @@ namespace Nordetra.Kernel.Worker
                 return 1;
             }
 
+            Uri address = ProcessControllerClient.GetAddress(controllerId);
             ControllerService service = new ControllerService();
             ServiceHost host = new ServiceHost(service);
-            host.AddServiceEndpoint(typeof(IProcessControllerService), ProcessControllerClient.CreateBinding(), ProcessControllerClient.GetAddress(controllerId));
+            host.AddServiceEndpoint(typeof(IProcessControllerService), ProcessControllerClient.CreateBinding(), address);
             host.Open();
-            Console.WriteLine("nesb-wp {0} serves controller {1} at {2}", Process.GetCurrentProcess().Id, controllerId, ProcessControllerClient.GetAddress(controllerId));
+            Console.WriteLine("nesb-wp {0} serves controller {1} at {2}", Process.GetCurrentProcess().Id, controllerId, address);
 
             // Checks once per second that the parent still runs.
             while (!service.ShutdownRequested.WaitOne(1000) && isRunning(parentPid)) {
