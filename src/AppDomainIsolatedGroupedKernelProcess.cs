@@ -124,9 +124,16 @@ namespace Nordetra.Kernel
             
             // The runner type must come from this assembly, which is resolved under the same base
             // directory as the new domain.
-            _appDomainRunner = (DomainRunner)_appDomain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(DomainRunner).FullName);
-            _appDomainRunner.Initialize(this.Id, this.Provider);
-            _appDomainRunner.Start();
+            try {
+                _appDomainRunner = (DomainRunner)_appDomain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(DomainRunner).FullName);
+                _appDomainRunner.Initialize(this.Id, this.Provider);
+                _appDomainRunner.Start();
+            } catch {
+                // No unload handler is attached yet, so the flag is set here for stopProcess.
+                Interlocked.Exchange(ref _domainUnloaded, 1);
+                AppDomain.Unload(_appDomain);
+                throw;
+            }
                          
             attachEvents(_appDomain);
 

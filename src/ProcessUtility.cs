@@ -44,7 +44,7 @@ namespace Nordetra.Kernel
             public bool bInheritHandle;
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct STARTUPINFO
         {
             /// <summary>
