@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.ConstrainedExecution;
-using Diag = System.Diagnostics;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Security;
@@ -90,7 +89,7 @@ namespace Nordetra.Kernel
                 // CreateProcessAsUser needs a primary token, so the logon token is duplicated as
                 // TokenPrimary.
                 bool isSucceeded = ProcessUtility.DuplicateTokenEx(hToken,
-                    (int)ProcessUtility.GENERIC_ALL_ACCESS,
+                    ProcessUtility.GENERIC_ALL_ACCESS,
                     ref tokenAttributes,
                     (int)ProcessUtility.SECURITY_IMPERSONATION_LEVEL.SecurityIdentification,
                     (int)ProcessUtility.TOKEN_TYPE.TokenPrimary,

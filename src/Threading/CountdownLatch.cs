@@ -73,7 +73,7 @@ namespace Nordetra.Kernel.Threading {
             if (disposing) {
                 if (!_disposed) {
                     if (_handle != null) {
-                        ((IDisposable)_handle).Dispose();
+                        _handle.Dispose();
                         _handle = null;
                     }
                     _disposed = true;
