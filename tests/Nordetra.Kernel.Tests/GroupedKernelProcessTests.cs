@@ -29,7 +29,7 @@ namespace Nordetra.Kernel.Tests
         }
 
         [Fact]
-        public void TransitionsTheStateDoesNotAllowThrow() {
+        public void TransitionsTheLifecycleDoesNotAllowThrow() {
             GroupedKernelProcess group = new GroupedKernelProcess(Guid.NewGuid(), new PairProvider());
 
             KernelException stop = Assert.Throws<KernelException>(() => group.Stop());
